@@ -4,8 +4,8 @@ using System.Text;
 using System.Threading;
 using System.Diagnostics;
 using ViperExceptions;
-using DataIO.Viper.DriverInterface.Driver;
-using DataIO.Viper.Fpga;
+using AlbeRo.Viper.DriverInterface.Driver;
+using AlbeRo.Viper.Fpga;
 using AlgoFoundation;
 
 namespace SdPhy

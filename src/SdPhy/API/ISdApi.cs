@@ -1,0 +1,7 @@
+namespace SdPhy
+{
+    /// <summary>SD host API on the DUT FPGA.</summary>
+    public interface ISdApi
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace SdPhy
+{
+    /// <summary>Data rate: single or double data rate.</summary>
+    public enum SdDataMode
+    {
+        Sdr,
+        Ddr
+    }
+}
