@@ -137,6 +137,8 @@ namespace SdPhy
                         {
                             pinList.Add(Control.PinResources.Find(x => x.PinName == parts[0]));
                         }
+                        else
+                            throw new ViperException(ErrorCodes.Sd_ContinuityItemMissing, $"Pin '{pinName}' not found");
                     }
                 }
             }

@@ -87,11 +87,14 @@ namespace SdPhy.Tests
         public void PinResourceFilterSkipsChecksAndRejects()
         {
             bench.Control.OpenPins.Add("DAT2");
-            Assert.False(Init("DAT2&SKIP", "CMD", "UNKNOWN").DoContinuityTest());
+            Assert.False(Init("DAT2&SKIP", "CMD").DoContinuityTest());
             Assert.True(Init("DAT2", "CMD").DoContinuityTest());
 
-            var error = Assert.Throws<ViperException>(() => Init("DAT2&OPTIONAL").DoContinuityTest());
-            Assert.Equal(ErrorCodes.Sd_ContinuityItemMissing, error.ErrorCode);
+            foreach (string missing in new[] { "DAT2&OPTIONAL", "UNKNOWN" })
+            {
+                var error = Assert.Throws<ViperException>(() => Init(missing).DoContinuityTest());
+                Assert.Equal(ErrorCodes.Sd_ContinuityItemMissing, error.ErrorCode);
+            }
         }
 
         [Fact]
