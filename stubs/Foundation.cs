@@ -1,26 +1,6 @@
-// Stand-in for the Viper host framework's logger, exceptions and algorithm enums
-// (AlbeRo.Logger, ViperExceptions, AlgoFoundation). Only the members that SdPhy uses.
+// Stand-in for the Viper host framework's exceptions and algorithm enums
+// (ViperExceptions, AlgoFoundation). Only the members that SdPhy uses.
 using System;
-
-namespace AlbeRo.Logger
-{
-    public static class FENBENOLogManager
-    {
-        public static FENBENOLogger GetCurrentClassLogger()
-        {
-            return new FENBENOLogger();
-        }
-    }
-
-    public class FENBENOLogger
-    {
-        /// <summary>Writes the message to standard error.</summary>
-        public void Error(string message)
-        {
-            Console.Error.WriteLine(message);
-        }
-    }
-}
 
 namespace ViperExceptions
 {

@@ -1,6 +1,7 @@
 using System;
 using AlbeRo.Viper.DriverInterface.Driver;
 using AlbeRo.Viper.Fpga;
+using NLog;
 using SdPhy;
 using Stubs;
 
@@ -11,6 +12,9 @@ namespace SdPhyHost
     {
         public static void Main()
         {
+            // The host's logging: the design's errors go to standard error.
+            LogManager.Setup().LoadConfiguration(builder => builder.ForLogger().WriteToConsole("${message}", stderr: true));
+
             // The programmer: DUT 1's FPGA registers, the control board with one open pin, the data channel.
             var hardware = new RegisterFile();
             var control = new ControlBoard();

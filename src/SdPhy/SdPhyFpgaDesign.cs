@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using AlgoFoundation;
-using AlbeRo.Logger;
+using NLog;
 using AlbeRo.Viper.Fpga;
 using ViperExceptions;
 
@@ -19,7 +19,7 @@ namespace SdPhy
     // SD provider DUT FPGA interface (to DUT's FPGA).
     public class SdFpgaDesign : MarshalByRefObject, IDutFpga, IDutDeviceInSocketTests
     {
-        protected static readonly FENBENOLogger Logger = FENBENOLogManager.GetCurrentClassLogger();
+        protected static readonly Logger Logger = LogManager.GetCurrentClassLogger();
         protected IHardwareControl Control;
         protected IDut Dut;
 
