@@ -532,7 +532,7 @@ namespace SdPhy
                 if (_timer.ElapsedMilliseconds > errorTimeoutMs)
                 {
                     response.Fail = true;
-                    response.ResponseString = string.Format("DMA read during read timed out"); ;
+                    response.ResponseString = string.Format("DMA read during read timed out");
                     return response;
                 }
 
@@ -570,7 +570,7 @@ namespace SdPhy
                 if (_timer.ElapsedMilliseconds > errorTimeoutMs)
                 {
                     response.Fail = true;
-                    response.ResponseString = string.Format("DMA read during read timed out"); ;
+                    response.ResponseString = string.Format("DMA read during read timed out");
                     return response;
                 }
                 Thread.Sleep(1);
@@ -611,14 +611,14 @@ namespace SdPhy
             {
                 if (msbFirst)
                 {
-                    temp = (uint)dataBytes[511-index++];
+                    temp = dataBytes[511-index++];
                     temp = temp + (uint)(dataBytes[511-index++] << 8);
                     temp = temp + (uint)(dataBytes[511-index++] << 16);
                     temp = temp + (uint)(dataBytes[511-index++] << 24);
                 }
                 else
                 {
-                    temp = (uint)dataBytes[index++];
+                    temp = dataBytes[index++];
                     temp = temp + (uint)(dataBytes[index++] << 8);
                     temp = temp + (uint)(dataBytes[index++] << 16);
                     temp = temp + (uint)(dataBytes[index++] << 24);
